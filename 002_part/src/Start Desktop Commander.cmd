@@ -1,0 +1,2 @@
+@echo off
+call "%LOCALAPPDATA%\Programs\nodejs\desktop-commander.cmd" remote
