@@ -5,7 +5,7 @@ using Xunit;
 
 public class SetupTests {
     const string Title = "Desktop Commander Launcher Setup";
-    static readonly string StartScriptSource = Path.Combine(Run.Root, "002_part", "src", Run.StartScript);
+    static readonly string StartScriptSource = Path.Combine(Run.Root, "Setup", "src", Run.StartScript);
     static readonly string BuiltLauncher = Path.Combine(Run.Bin, Run.Launcher);
 
     [Fact]
