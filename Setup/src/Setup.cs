@@ -34,15 +34,15 @@ static class Setup {
 
   static void EnsureCli(string localAppData) {
     string programs = Path.Combine(localAppData, "Programs");
-    string shim = Path.Combine(programs, "nodejs");
-    string command = Path.Combine(shim, "desktop-commander.cmd");
+    string shimFolder = Path.Combine(programs, "nodejs");
+    string command = Path.Combine(shimFolder, "desktop-commander.cmd");
     // An existing shim counts as installed, so the runtime is neither checked nor unpacked again.
     if (File.Exists(command)) return;
     if (!Environment.Is64BitOperatingSystem) throw new PlatformNotSupportedException("This installer requires 64-bit Windows.");
-    Directory.CreateDirectory(shim);
+    Directory.CreateDirectory(shimFolder);
     string runtime = Path.Combine(programs, "DesktopCommanderLauncherRuntime-0.2.52");
     string staging = runtime + "." + Guid.NewGuid().ToString("N");
-    string temporaryCommand = Path.Combine(shim, Guid.NewGuid().ToString("N") + ".tmp");
+    string temporaryCommand = Path.Combine(shimFolder, Guid.NewGuid().ToString("N") + ".tmp");
     try {
       if (!Directory.Exists(runtime)) {
         using (Stream stream = Open("runtime.zip"))
